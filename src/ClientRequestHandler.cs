@@ -162,7 +162,7 @@ public class ClientRequestHandler
 		}
 		catch (Exception ex)
 		{
-			throw ex.WrapAndLog($"{nameof(GetAllMetadataAsync)} with datatypeId {datatypeId}", _log,
+			throw ex.WrapAndLog($"{nameof(GetMetadataAsync)} with datatypeId {datatypeId}", _log,
 				"Failed to collect metadata");
 		}
 	}
@@ -208,7 +208,7 @@ public class ClientRequestHandler
 		}
 		catch (Exception ex)
 		{
-			throw ex.WrapAndLog(nameof(GetAllMetadataAsync), _log, "Failed to collect metadata");
+			throw ex.WrapAndLog(nameof(GetMetadataByCommodityAsync), _log, "Failed to collect metadata");
 		}
 
 		foreach (var metadata in allMetadata)
@@ -233,7 +233,7 @@ public class ClientRequestHandler
 		}
 		catch (Exception ex)
 		{
-			throw ex.WrapAndLog(nameof(GetAllMetadataAsync), _log, "Failed to collect metadata");
+			throw ex.WrapAndLog(nameof(GetMetadataAndItemIdsByCommodityAsync), _log, "Failed to collect metadata");
 		}
 
 		// Item types come back as enum values and are turned into their names using the metadata's
