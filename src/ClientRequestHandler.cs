@@ -131,13 +131,13 @@ public class ClientRequestHandler
 		_log.Trace($"Starting {nameof(ClientRequestHandler)}...");
 		// Disposing at the end of the method writes the matching Started trace after the body
 		// runs.
-		using var debugger = new Disposable(() => {_log.Trace($"Started {nameof(ClientRequestHandler)}.");}, _log);
+		using var exitTrace = new Disposable(() => {_log.Trace($"Started {nameof(ClientRequestHandler)}.");}, _log);
 	}
 
 	public void OnStopPlugin()
 	{
 		_log.Trace($"Stopping {nameof(ClientRequestHandler)}...");
-		using var debugger = new Disposable(() => { _log.Trace($"Stopped {nameof(ClientRequestHandler)}."); }, _log);
+		using var exitTrace = new Disposable(() => { _log.Trace($"Stopped {nameof(ClientRequestHandler)}."); }, _log);
 
 		// Cancelling here stops requests that linked their tokens to this source; the field is
 		// then cleared so it is not disposed twice.
